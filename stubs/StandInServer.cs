@@ -2,12 +2,14 @@
 // reached here. Clients reach it as their HTTP proxy, so it routes each request by host and
 // path; it answers from standin.xml and its own state. Usage: StandIn.exe [port] (8080).
 using System;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Web;
 using System.Xml.Linq;
 
 namespace StandIn {
@@ -52,7 +54,7 @@ namespace StandIn {
             Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, context.Request.RawUrl, status);
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
-            context.Response.ContentType = body.StartsWith("<") ? "text/xml; charset=utf-8" : "text/plain; charset=utf-8";
+            context.Response.ContentType = (body.StartsWith("<html") ? "text/html" : body.StartsWith("<") ? "text/xml" : "text/plain") + "; charset=utf-8";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
@@ -60,18 +62,37 @@ namespace StandIn {
 
         private int Route(HttpListenerRequest request, out string body) {
             body = "";
-            string path = request.Url.AbsolutePath;
-            switch (request.Url.Host) {
-                case "www.siriusxm.com":
-                    if (path == "/sxm_date_feed.tzi")
-                        return SiriusDateFeed(out body);
-                    return SiriusMetadata(path.Split('/'), out body);
-                case "www.xmradio.com":
-                    if (path == "/padData/pad_provider.jsp")
-                        return XmPadData(request.QueryString["channel"], out body);
-                    break;
+            NameValueCollection parameters = new NameValueCollection(request.QueryString);
+            if (request.HasEntityBody) {
+                using (StreamReader reader = new StreamReader(request.InputStream)) {
+                    NameValueCollection form = HttpUtility.ParseQueryString(reader.ReadToEnd());
+                    foreach (string name in form)
+                        parameters[name] = form[name];
+                }
             }
+            switch (request.Url.Host + request.Url.AbsolutePath) {
+                case "www.siriusxm.com/sxm_date_feed.tzi":
+                    return SiriusDateFeed(out body);
+                case "www.xmradio.com/padData/pad_provider.jsp":
+                    return XmPadData(parameters["channel"], out body);
+                case "post.audioscrobbler.com/":
+                    return Handshake(parameters, out body);
+                case "post.audioscrobbler.com/np_1.2":
+                    return Submission(parameters, true, out body);
+                case "post.audioscrobbler.com/protocol_1.2":
+                    return Submission(parameters, false, out body);
+                case "ws.audioscrobbler.com/2.0/":
+                    return WebService(parameters, out body);
+                case "www.last.fm/api/auth":
+                    return AuthPage(parameters, request.HttpMethod == "POST", out body);
+            }
+            if (request.Url.Host == "www.siriusxm.com")
+                return SiriusMetadata(request.Url.AbsolutePath.Split('/'), out body);
             return 404;
+        }
+
+        private XElement Find(string element, string attribute, string value) {
+            return data.Elements(element).FirstOrDefault(e => (string)e.Attribute(attribute) == value);
         }
 
         #region Radio feeds
@@ -97,7 +118,7 @@ namespace StandIn {
                 !DateTime.TryParseExact(DateTime.UtcNow.Year + "-" + segments[8], "yyyy-MM-dd-HH:mm:ss", CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out time))
                 return 404;
-            XElement station = FindStation("contentId", segments[6]);
+            XElement station = Find("station", "contentId", segments[6]);
             if (station == null)
                 return 404;
             XElement song = SongAt(station, time);
@@ -113,7 +134,7 @@ namespace StandIn {
 
         private int XmPadData(string channel, out string body) {
             body = "";
-            XElement station = FindStation("xm", channel);
+            XElement station = Find("station", "xm", channel);
             if (station == null)
                 return 404;
             XElement song = SongAt(station, DateTime.UtcNow);
@@ -123,10 +144,6 @@ namespace StandIn {
                     new XElement("artist", (string)song.Attribute("artist")),
                     new XElement("songtitle", (string)song.Attribute("title")))).ToString();
             return 200;
-        }
-
-        private XElement FindStation(string attribute, string value) {
-            return data.Elements("station").FirstOrDefault(s => (string)s.Attribute(attribute) == value);
         }
 
         private XElement SongAt(XElement station, DateTime utc) {

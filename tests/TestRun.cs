@@ -6,6 +6,8 @@ namespace XMScrobbler.Tests {
     // What the program does once at its start, done once for the whole test run, with the
     // stand-in server started on a free loopback port as the HTTP proxy.
     public static class TestRun {
+        public static readonly StandInServer Server;
+
         static TestRun() {
             XMRadio.InitBlockedText();
             SiriusXmChannel.InitChannelDictionary();
@@ -14,7 +16,7 @@ namespace XMScrobbler.Tests {
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            StandInServer.Start(port);
+            Server = StandInServer.Start(port);
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
         }
 
