@@ -224,7 +224,7 @@ namespace XMScrobbler
             // The signature is md5 of the parameters as name+value pairs in alphabetical order,
             // followed by the secret.
             String apisig = md5_hex("api_key" + apiKey + "methodauth.getToken" + secret);
-            String tokenUrl = "http://ws.audioscrobbler.com/2.0/?method=auth.gettoken&api_key=" + apiKey + "&api_sig=" + apisig;
+            String tokenUrl = "http://ws.audioscrobbler.com/2.0/?method=auth.getToken&api_key=" + apiKey + "&api_sig=" + apisig;
             String apiToken = "";
 
             // try to load the doc, returning empty string if it fails
@@ -340,8 +340,7 @@ namespace XMScrobbler
                     select new TrackInfo
                     {
                         // An album element without a title, url or "large" image ends the whole
-                        // parse; only NullReferenceException is caught, and First throws a
-                        // different exception.
+                        // parse.
                         TrackName = track.Element("name").Value,
                         TrackUrl = track.Element("url").Value,
                         ArtistName = track.Element("artist").Element("name").Value,
@@ -357,6 +356,9 @@ namespace XMScrobbler
                     trackInfo = tokens.First();
                 }
                 catch (NullReferenceException)
+                {
+                }
+                catch (InvalidOperationException)
                 {
                 }
             }
@@ -434,6 +436,9 @@ namespace XMScrobbler
                 catch (NullReferenceException)
                 {
                 }
+                catch (InvalidOperationException)
+                {
+                }
             }
 
             return artistInfo;
@@ -496,6 +501,9 @@ namespace XMScrobbler
                 catch (NullReferenceException)
                 {
                 }
+                catch (InvalidOperationException)
+                {
+                }
             }
 
             return albumInfo;
@@ -518,13 +526,12 @@ namespace XMScrobbler
 
 
         /// <summary>
-        /// Returns 32 lowercase hex digits. Encoding.Default is the system ANSI code page, so
-        /// non-ASCII input hashes differently from machine to machine.
+        /// Returns 32 lowercase hex digits of the MD5 of the input's UTF-8 bytes.
         /// </summary>
         public static string md5_hex(string input)
         {
             MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(input));
+            byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
             var sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)
             {

@@ -278,7 +278,9 @@ namespace XMScrobbler {
         // save button pressed, update username/password from user input and verify new credentials.
         private void buttonSaveOptions_Click(object sender, RoutedEventArgs e) {
             appSettings.LastFMUsername = textBoxLastFMUsername.Text;
-            appSettings.LastFMPasswordHash = LastFM.md5_hex(passwordBoxLastFMPassword.Password);
+            // An empty password box keeps the stored hash.
+            if (!string.IsNullOrEmpty(passwordBoxLastFMPassword.Password))
+                appSettings.LastFMPasswordHash = LastFM.md5_hex(passwordBoxLastFMPassword.Password);
             if (!string.IsNullOrEmpty(appSettings.LastFMUsername) && !string.IsNullOrEmpty(appSettings.LastFMPasswordHash)) {
                 expanderOptions.IsExpanded = false;
                 checkBoxScrobble.IsEnabled = true;

@@ -50,6 +50,9 @@ namespace XMScrobbler {
             catch (WebException) {
                 return songInfo;
             }
+            catch (System.Xml.XmlException) {
+                return songInfo;
+            }
 
             string webResult;
             try {

@@ -34,7 +34,7 @@ namespace XMScrobbler {
         public static void InitChannelDictionary() {
             Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("XMScrobbler.channels.xml");
             Collection<SiriusXmChannel> channels;
-            using (XmlReader reader = XmlReader.Create(resourceStream)) {
+            using (XmlReader reader = XmlReader.Create(resourceStream, new XmlReaderSettings { CloseInput = true })) {
                 XmlSerializer s = new XmlSerializer(typeof(Collection<SiriusXmChannel>));
                 channels = (Collection<SiriusXmChannel>) s.Deserialize(reader);
             }

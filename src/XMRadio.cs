@@ -27,7 +27,7 @@ namespace XMScrobbler
             {
                 docXml = XElement.Load(url);
             }
-            catch (System.Net.WebException)
+            catch (Exception e) when (e is System.Net.WebException || e is System.Xml.XmlException)
             {
                 SongInfo s = new SongInfo();
                 s.Artist = "";
@@ -60,7 +60,7 @@ namespace XMScrobbler
 				}
                 return tokens.First();
 			  }
-			catch (NullReferenceException)
+			catch (Exception e) when (e is NullReferenceException || e is InvalidOperationException)
 			{
                 SongInfo s = new SongInfo();
                 s.Artist = "";
@@ -123,7 +123,7 @@ namespace XMScrobbler
         public static bool SongInfoIsAllowed(SongInfo songInfo) {
             bool isAllowed = true;
             if (!String.IsNullOrEmpty(blockedSongText)) {                
-                String[] blockedWordsList = blockedSongText.Split(new String[] {"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
+                String[] blockedWordsList = blockedSongText.Split(new String[] {"\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (String word in blockedWordsList) {
                     if (songInfo.Artist.ToLower().Contains(word.ToLower()) || songInfo.Title.ToLower().Contains(word.ToLower())) {

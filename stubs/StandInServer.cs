@@ -121,6 +121,9 @@ namespace StandIn {
             XElement station = Find("station", "contentId", segments[6]);
             if (station == null)
                 return 404;
+            body = (string)station.Attribute("siriusDown");
+            if (body != null)
+                return 200;
             XElement song = SongAt(station, time);
             body = new XElement("metadata",
                 new XElement("messages", new XElement("message", "Successful request")),
@@ -137,8 +140,11 @@ namespace StandIn {
             XElement station = Find("station", "xm", channel);
             if (station == null)
                 return 404;
+            body = (string)station.Attribute("xmDown");
+            if (body != null)
+                return 200;
             XElement song = SongAt(station, DateTime.UtcNow);
-            body = new XElement("paddata",
+            body = new XElement("paddata", song == null ? null :
                 new XElement("event",
                     new XElement("channelname", (string)station.Attribute("name")),
                     new XElement("artist", (string)song.Attribute("artist")),
@@ -149,7 +155,7 @@ namespace StandIn {
         private XElement SongAt(XElement station, DateTime utc) {
             XElement[] songs = station.Elements("song").ToArray();
             long slot = (long)(utc - new DateTime(1970, 1, 1)).TotalSeconds / (int)data.Attribute("songSeconds");
-            return songs[(int)(slot % songs.Length)];
+            return songs.Length == 0 ? null : songs[(int)(slot % songs.Length)];
         }
 
         #endregion Radio feeds

@@ -86,5 +86,12 @@ namespace XMScrobbler.Tests {
             Assert.Null(track.TrackName);
             Assert.Null(track.AlbumTitle);
         }
+
+        [Fact]
+        public void AnEntryWithoutALargeImageGivesEmptyInfo() {
+            Assert.Null(LastFM.GetTrackDetails("Metallica", "One").TrackName);
+            Assert.Null(LastFM.GetArtistDetails("Megadeth").ArtistName);
+            Assert.Null(LastFM.GetAlbumDetails("...And Justice for All", "Metallica").AlbumName);
+        }
     }
 }

@@ -17,7 +17,8 @@ namespace XMScrobbler.Tests {
         [Theory]
         [InlineData("forty")]
         [InlineData("999")]
-        public void SiriusXmGivesAnEmptySongForABadChannel(string channel) {
+        [InlineData("44")] // the metadata service answers a maintenance page
+        public void SiriusXmGivesAnEmptySongForABadChannelOrFeed(string channel) {
             XMRadio.SongInfo song = SiriusXm.GetSongNowPlaying(channel);
             Assert.Equal("", song.Artist);
             Assert.Equal("", song.Title);
@@ -42,7 +43,9 @@ namespace XMScrobbler.Tests {
         [Theory]
         [InlineData("44")] // title equals artist
         [InlineData("47")] // title holds the channel name
-        public void XmFeedDropsChatterAndPromos(string channel) {
+        [InlineData("45")] // between songs: no event
+        [InlineData("46")] // a maintenance page
+        public void XmFeedGivesAnEmptySongForChatterPromosOrNoSong(string channel) {
             XMRadio.SongInfo song = XMRadio.GetSongNowPlaying(channel);
             Assert.Equal("", song.Artist);
             Assert.Equal("", song.Title);
