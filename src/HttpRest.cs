@@ -12,7 +12,7 @@ namespace XMScrobbler {
             try {
                 HttpWebRequest httpRequest = WebRequest.Create(url) as HttpWebRequest;
                 httpRequest.UserAgent = userAgent; // we must define a user agent with any http request as per last fm api.
-                using (WebResponse httpResponse = httpRequest.GetResponse() as HttpWebResponse) {
+                using (WebResponse httpResponse = httpRequest.GetResponse()) {
                     StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
                     response = reader.ReadToEnd();
                 }
@@ -48,7 +48,7 @@ namespace XMScrobbler {
                     stream.Write(byteData, 0, byteData.Length);
                 }
 
-                using (WebResponse httpResponse = httpRequest.GetResponse() as HttpWebResponse) {
+                using (WebResponse httpResponse = httpRequest.GetResponse()) {
                     StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
                     response = reader.ReadToEnd();
                 }
