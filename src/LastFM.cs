@@ -335,7 +335,7 @@ namespace XMScrobbler
             {
                 try
                 {
-                    IEnumerable<TrackInfo> tokens =
+                    IEnumerable<TrackInfo> tracks =
                     from track in docXml.Elements()
                     select new TrackInfo
                     {
@@ -353,7 +353,7 @@ namespace XMScrobbler
                             select albumimgurl.Value).First()
                     };
 
-                    trackInfo = tokens.First();
+                    trackInfo = tracks.First();
                 }
                 catch (NullReferenceException)
                 {
@@ -401,7 +401,7 @@ namespace XMScrobbler
             {
                 try
                 {
-                    IEnumerable<ArtistInfo> tokens =
+                    IEnumerable<ArtistInfo> artists =
                     from artist in docXml.Elements()
                     select new ArtistInfo
                     {
@@ -415,7 +415,7 @@ namespace XMScrobbler
                        ArtistBioFull = artist.Element("bio") != null ? artist.Element("bio").Element("content").Value : ""
                     };
 
-                    artistInfo = tokens.First();
+                    artistInfo = artists.First();
                     if (!String.IsNullOrEmpty(artistInfo.ArtistBioSummary))
                     {
                         // Removes HTML tags and &quot; entities from the summary only; the full
@@ -478,7 +478,7 @@ namespace XMScrobbler
             {
                 try
                 {
-                    IEnumerable<AlbumInfo> tokens =
+                    IEnumerable<AlbumInfo> albums =
                     from album in docXml.Elements()
                     select new AlbumInfo
                     {
@@ -491,7 +491,7 @@ namespace XMScrobbler
                              select albumimgurl.Value).First()
                     };
 
-                    albumInfo = tokens.First();
+                    albumInfo = albums.First();
 
                     IEnumerable<String> tags =
                         from tag in docXml.Elements().Elements("toptags").Elements("tag")

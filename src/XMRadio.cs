@@ -37,7 +37,7 @@ namespace XMScrobbler
 
 			try
 			{
-			  	var tokens =
+			  	var songs =
 					from song in docXml.Elements("event")
 					select new SongInfo
 					           	{
@@ -48,17 +48,17 @@ namespace XMScrobbler
 				// Rejects events where the title equals the artist, where either contains the
 				// channel name, or where the block list matches; these are treated as chatter or
 				// promos.
-				if (tokens.First().Title == tokens.First().Artist ||
-                    tokens.First().Title.ToLower().Contains(tokens.First().ChannelName.ToLower()) ||
-					tokens.First().Artist.ToLower().Contains(tokens.First().ChannelName.ToLower()) ||
-					!SongInfoIsAllowed(tokens.First()))
+				if (songs.First().Title == songs.First().Artist ||
+                    songs.First().Title.ToLower().Contains(songs.First().ChannelName.ToLower()) ||
+					songs.First().Artist.ToLower().Contains(songs.First().ChannelName.ToLower()) ||
+					!SongInfoIsAllowed(songs.First()))
 				{
                     SongInfo s = new SongInfo();
                     s.Artist = "";
                     s.Title = "";
                     return s;
 				}
-                return tokens.First();
+                return songs.First();
 			  }
 			catch (Exception e) when (e is NullReferenceException || e is InvalidOperationException)
 			{
