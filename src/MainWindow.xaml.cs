@@ -305,9 +305,9 @@ namespace XMScrobbler {
 
         private XMRadio.SongInfo GetSongNowPlaying(string channel) {
             if (checkBoxLegacy.IsChecked == true)
-                return XMRadio.GetSongNowPlaying(textBoxChannelNumber.Text);
+                return XMRadio.GetSongNowPlaying(channel);
             else
-                return SiriusXm.GetSongNowPlaying(textBoxChannelNumber.Text);
+                return SiriusXm.GetSongNowPlaying(channel);
         }
     }
 
